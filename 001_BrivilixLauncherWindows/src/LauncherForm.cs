@@ -955,7 +955,7 @@ internal sealed class LauncherForm : Form
         finally
         {
             // The bootstrap bytes are zeroed once the game session ends, whatever the outcome.
-            Array.Clear(bootstrap);
+            Array.Clear(bootstrap, 0, bootstrap.Length);
             _running = false;
             _busy = false;
             if (!_closing)
@@ -976,7 +976,7 @@ internal sealed class LauncherForm : Form
         _previewAccount = null;
         _enrollment = null;
         // The recovery codes are wiped in place before the array is dropped.
-        Array.Clear(_recoveryCodes);
+        Array.Clear(_recoveryCodes, 0, _recoveryCodes.Length);
         _recoveryCodes = [];
         _mfaTab = false;
         _register = false;

@@ -25,7 +25,7 @@ internal static class Program
                     {
                         // A fresh form is created and disposed for each screen, so no render
                         // starts from another screen's state.
-                        using var form = new LauncherForm(locale, language, renderOnly: true);
+                        using var form = new LauncherForm(locale, language, probe: true);
                         reports.Add(form.RenderPreview(screen, Path.Combine(directory, $"{language}-{screen}.png")));
                     }
                 }

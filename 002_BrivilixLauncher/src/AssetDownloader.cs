@@ -93,7 +93,7 @@ public sealed class AssetDownloader : IDisposable
         {
             RejectLinks(path);
             if (!File.Exists(path) || new FileInfo(path).Length != asset.Length) return false;
-            await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, true);
+            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, true);
             using var whole = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var buffer = new byte[ChunkSize];
             long remaining = asset.Length;
@@ -141,7 +141,7 @@ public sealed class AssetDownloader : IDisposable
                 }
                 if (!copied)
                 {
-                    await using var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, ChunkSize, true);
+                    using var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, ChunkSize, true);
                     // A zero-length asset makes no request; the empty file is verified as it is.
                     if (asset.Length > 0)
                     {
@@ -151,7 +151,7 @@ public sealed class AssetDownloader : IDisposable
                         timeout.CancelAfter(TimeSpan.FromMinutes(15));
                         using var response = await _cdn.GetAsync(AssetUrl(asset.Url), HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                         if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentLength is { } contentLength && contentLength != asset.Length) throw new InvalidDataException("Invalid CDN response.");
-                        await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+                        using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
                         var buffer = new byte[81920];
                         long written = 0;
                         int read;

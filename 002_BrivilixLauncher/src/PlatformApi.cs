@@ -64,8 +64,8 @@ public sealed class PlatformApi : IDisposable
         // instead of buffered whole.
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
         if ((int)response.StatusCode is >= 300 and < 400) throw new PlatformException("Sunucudan geçerli bir yanıt alınamadı.", response.StatusCode);
-        await using var input = await response.Content.ReadAsStreamAsync(cancellation);
-        await using var bytes = new MemoryStream();
+        using var input = await response.Content.ReadAsStreamAsync(cancellation);
+        using var bytes = new MemoryStream();
         var buffer = new byte[81920];
         int read;
         while ((read = await input.ReadAsync(buffer, cancellation)) > 0)
