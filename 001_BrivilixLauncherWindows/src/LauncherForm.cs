@@ -1036,6 +1036,8 @@ internal sealed class LauncherForm : Form
         }
         finally
         {
+            // Mono ignores Close() on a disabled form, so input is allowed again just before it.
+            Enabled = true;
             Close();
         }
     }
