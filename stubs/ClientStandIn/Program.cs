@@ -3,7 +3,8 @@
 // working folder, with what arguments and in which folder it was started. Given -ip, -port,
 // -username and -password it connects to that game login port and logs in with them (one line
 // "LOGIN username password"), printing the answer. It then runs until it is closed.
-// CLIENT_STANDIN_EXIT=N makes it write Logs/client.txt and exit at once with code N instead.
+// CLIENT_STANDIN_EXIT=N makes it write Logs/client.txt and exit at once with code N instead;
+// CLIENT_STANDIN_LOGIN=0 makes it skip the login (a client that never logs in).
 using System.Net.Sockets;
 
 var here = Environment.CurrentDirectory;
@@ -19,7 +20,7 @@ if (int.TryParse(Environment.GetEnvironmentVariable("CLIENT_STANDIN_EXIT"), out 
 }
 
 string? Argument(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-if (Argument("-ip") is { } ip && int.TryParse(Argument("-port"), out var port))
+if (Environment.GetEnvironmentVariable("CLIENT_STANDIN_LOGIN") != "0" && Argument("-ip") is { } ip && int.TryParse(Argument("-port"), out var port))
 {
     using var client = new TcpClient(ip, port);
     var stream = client.GetStream();
