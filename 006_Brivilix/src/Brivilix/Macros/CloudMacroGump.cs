@@ -1,3 +1,4 @@
+using ClassicUO.Game;
 using ClassicUO.Game.Managers;
 using ClassicUO.Game.UI.Controls;
 using ClassicUO.Game.UI.Gumps;
@@ -11,6 +12,18 @@ internal sealed class CloudMacroGump : Gump
     private readonly Macro macro;
     private readonly Label status;
     private readonly NiceButton repeat;
+
+    public CloudMacroGump(World world, NativeMacroAdapter adapter, Macro macro) : base(world)
+    {
+        this.adapter = adapter;
+        this.macro = macro;
+        Add(status = new Label(NativeMacroAdapter.Text(adapter.Status)));
+        Add(repeat = new NiceButton(0, 30, NativeMacroAdapter.Text("Repeat") + ": " + adapter.Repeat(macro)));
+        repeat.MouseUp += Repeat;
+        NiceButton retry = new(0, 60, NativeMacroAdapter.Text("Retry"));
+        retry.MouseUp += Retry;
+        Add(retry);
+    }
 
     public override void Update()
     {

@@ -13,7 +13,6 @@ using ClassicUO.Game;
 using ClassicUO.Game.Managers;
 using ClassicUO.Game.UI.Gumps;
 using ClassicUO.Utility.Logging;
-using SDL3;
 
 namespace Brivilix.Macros;
 
