@@ -112,13 +112,18 @@ public class MacroTests
     }
 
     [Fact]
-    public void FailuresKeepTheQueueOrBlockUntilRetry()
+    public async Task FailuresKeepTheQueueOrBlockUntilRetry()
     {
         using NativeMacroAdapter adapter = Adapter(Native("Greet", "<action code=\"1\" subcode=\"0\" submenutype=\"0\" text=\"Hail!\" />"));
         Settle(adapter, () => server.Revision == 1);
         server.Fail = new HttpRequestException("offline");
+        // Edits made one after another leave as one merged mutation.
         world.Macros.PushToBack(Native("Bow", "<action code=\"18\" subcode=\"0\" submenutype=\"0\" />"));
+        adapter.Capture();
+        world.Macros.PushToBack(Native("Salute", "<action code=\"19\" subcode=\"0\" submenutype=\"0\" />"));
+        adapter.Capture();
         Settle(adapter, () => server.Requests.Count(r => r != null) == 2);
+        Assert.Equal(["Bow", "Salute"], server.Requests.Last()!.upserts.Select(m => m.name).Order());
         Assert.Equal("Saved on this device. Synchronization pending.", adapter.Status);
         string queue = File.ReadAllText(Path.Combine(directory, user, "brivilix", Serial + ".json"));
         Assert.Contains("\"Bow\"", queue);
@@ -126,7 +131,7 @@ public class MacroTests
         MacroSyncClient reloaded = new(directory, user, "brivilix", Serial, new SystemTextMacroJson(), server.Request);
         Assert.Contains(reloaded.Document.macros, m => m.name == "Bow");
         server.Fail = null;
-        adapter.RetryAsync().Wait();
+        await adapter.RetryAsync();
         Assert.Equal(2, server.Revision);
         Assert.Contains(server.Document.macros, m => m.name == "Bow");
         // A refused session blocks every sync until Retry.
@@ -134,10 +139,10 @@ public class MacroTests
         world.Macros.PushToBack(Native("Wave", "<action code=\"2\" subcode=\"0\" submenutype=\"0\" text=\"waves\" />"));
         Settle(adapter, () => adapter.Status == "Macro session expired. Sign in again.");
         int sent = server.Requests.Count;
-        adapter.FlushAsync().Wait();
+        await adapter.FlushAsync();
         Assert.Equal(sent, server.Requests.Count);
         server.Fail = new MacroHttpException(409, "Too many macros");
-        adapter.RetryAsync().Wait();
+        await adapter.RetryAsync();
         Assert.Equal("Could not save: Too many macros", adapter.Status);
     }
 
