@@ -3,12 +3,15 @@
 // the platform gateway, logs in (the stand-in game server answers the account name with the
 // player's serial), loads the profile's macros.xml and enters cloud macro sync, then runs the
 // client loop until the gateway ends or the process is stopped. Saving macros.xml while it runs
-// stands in for editing macros in the client.
+// stands in for editing macros in the client. On the way it opens the first macro's cloud settings
+// gump, presses its repeat button and runs that macro.
 using System.Text;
 using System.Xml;
 using ClassicUO.Configuration;
 using ClassicUO.Game;
 using ClassicUO.Game.Managers;
+using ClassicUO.Game.UI.Controls;
+using ClassicUO.Game.UI.Gumps;
 using ClassicUO.Network;
 using ClassicUO.Network.Socket;
 
@@ -61,6 +64,7 @@ internal static class Bootstrap
         DateTime loaded = LoadMacros(world.Macros, legacy);
         PlatformMacros.Enter(world, File.Exists(legacy));
         string status = "";
+        bool shown = false;
         while (!ended)
         {
             session.ProcessEvents();
@@ -71,6 +75,20 @@ internal static class Bootstrap
             }
 
             PlatformMacros.Update();
+            if (!shown && Brivilix.Macros.NativeMacroAdapter.Current is { Ready: true } adapter && world.Macros.GetAllMacros().FirstOrDefault() is { } first)
+            {
+                // The first macro's cloud settings: its repeat button is pressed once, then the
+                // macro runs with the actions that the adapter prepares.
+                shown = true;
+                adapter.OpenSettings(first);
+                Gump gump = UIManager.Gumps.Last();
+                gump.Children.OfType<NiceButton>().First().Click();
+                gump.Update();
+                Console.WriteLine($"Settings of '{first.Name}': " + string.Join(" | ", gump.Children.Select(c => c is NiceButton button ? button.TextLabel.Text : ((Label)c).Text)));
+                world.Macros.Executed.Clear();
+                Console.WriteLine(world.Macros.Run(first) ? $"Ran '{first.Name}': " + string.Join(", ", world.Macros.Executed) : $"'{first.Name}' was not run.");
+            }
+
             string now = Brivilix.Macros.NativeMacroAdapter.Current?.Status + " Macros: " + string.Join(", ", world.Macros.GetAllMacros().Select(m => m.Name));
             if (now != status)
                 Console.WriteLine("Cloud macros: " + (status = now));
