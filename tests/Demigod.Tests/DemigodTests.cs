@@ -174,6 +174,27 @@ public class DemigodTests
     }
 
     [Fact]
+    public void ClientSettingsArePatchedWithTheEncodedToken()
+    {
+        static object? Private(string name, params object[] arguments) =>
+            typeof(LauncherCore).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, arguments);
+        string machine = Environment.MachineName;
+        string expected = "1-" + string.Concat("t0k3n".Select((c, i) => ((byte)(c ^ machine[i % machine.Length])).ToString("X2")));
+        Assert.Equal(expected, Private("EncryptCuoPassword", "t0k3n"));
+        Assert.Equal("", Private("EncryptCuoPassword", ""));
+        string profile = Path.Combine(UoFolder(), "Profiles", "profile.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(profile)!);
+        File.WriteAllText(profile, "{\"keep\": 1, \"autologin\": false}");
+        Private("PatchSettingsFile", profile, "hero", expected, "127.0.0.1", 4593, "/uo");
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(profile))!;
+        Assert.Equal((1, "hero", expected, expected, 4593, true, "7.0.20.0", "/uo"), ((int)json["keep"]!, (string)json["username"]!, (string)json["password"]!,
+            (string)json["password_enc"]!, (int)json["port"]!, (bool)json["autologin"]!, (string)json["clientversion"]!, (string)json["ultimaonlinedirectory"]!));
+        File.WriteAllText(profile, "[1]");
+        Private("PatchSettingsFile", profile, "hero", expected, "127.0.0.1", 4593, "/uo");
+        Assert.Null(System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(profile))!["keep"]);
+    }
+
+    [Fact]
     public async Task CoreRules()
     {
         Assert.Equal(("127.0.0.1", "48593", "http://127.0.0.1:48594/account"), (Shard.Host, Shard.Port, Shard.AccountApi));
