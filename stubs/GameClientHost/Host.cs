@@ -219,7 +219,7 @@ namespace ClassicUO.Game.UI.Controls
 
 namespace ClassicUO.Game.UI.Gumps
 {
-    internal enum MessageButtonType { OK, OK_CANCEL }
+    internal enum MessageButtonType { OK }
 
     internal class Gump : Control
     {
