@@ -79,6 +79,43 @@ public class PlatformApiTests
         await Assert.ThrowsAsync<PlatformException>(() => signedOut.SetupMfaAsync("secret"));
     }
 
+    [Fact]
+    public async Task MfaSetupEnableAndDisable()
+    {
+        var png = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0 };
+        string qr = "data:image/png;base64," + Convert.ToBase64String(png), codes = "[\"a1\",\"b2\"]";
+        var handler = Platform(path => path switch
+        {
+            "/api/mfa/setup" => FakeHandler.Json($"{{\"secret\":\"SECRET\",\"qr\":\"{qr}\"}}"),
+            "/api/mfa/enable" => FakeHandler.Json($"{{\"recoveryCodes\":{codes}}}"),
+            _ => null,
+        });
+        using var api = new PlatformApi("en", handler, new CookieContainer());
+        await api.SignInAsync("traveller", "secret", "");
+        var enrollment = await api.SetupMfaAsync("secret");
+        Assert.Equal("SECRET", enrollment.Secret);
+        Assert.Equal(png, enrollment.Qr);
+        Assert.Equal(new[] { "a1", "b2" }, await api.EnableMfaAsync("123456"));
+        Assert.True(api.Account!.MfaEnabled);
+        await api.DisableMfaAsync("secret", "654321");
+        Assert.Equal("/api/mfa/disable", handler.Requests.Last().RequestUri!.AbsolutePath);
+        var disable = JsonNode.Parse(handler.Bodies.Last())!;
+        Assert.Equal(("secret", "654321"), (disable["password"]!.GetValue<string>(), disable["code"]!.GetValue<string>()));
+        Assert.False(api.Account!.MfaEnabled);
+        // A QR that is not a PNG data URL, or lacks the PNG signature, and empty recovery codes are refused.
+        foreach (var bad in new[] { "data:image/gif;base64," + Convert.ToBase64String(png), "data:image/png;base64," + Convert.ToBase64String(png.Skip(1).ToArray()) })
+        {
+            qr = bad;
+            await Assert.ThrowsAsync<PlatformException>(() => api.SetupMfaAsync("secret"));
+        }
+        foreach (var bad in new[] { "[]", "[\"a1\",\"\"]" })
+        {
+            codes = bad;
+            await Assert.ThrowsAsync<PlatformException>(() => api.EnableMfaAsync("123456"));
+        }
+        Assert.False(api.Account!.MfaEnabled);
+    }
+
     static async Task<byte[]> Launch(string root, Func<string, HttpResponseMessage?>? answer = null, CookieContainer? cookies = null)
     {
         using var api = new PlatformApi("en", Platform(answer), cookies ?? Cookies());
