@@ -597,9 +597,16 @@ internal sealed class LauncherForm : Form
                 }
                 catch
                 {
-                    await api.LogoutAsync();
-                    api.Dispose();
-                    _api = null;
+                    try
+                    {
+                        await api.LogoutAsync();
+                    }
+                    finally
+                    {
+                        api.Dispose();
+                        _api = null;
+                    }
+
                     throw;
                 }
             },
@@ -847,8 +854,8 @@ internal sealed class LauncherForm : Form
     }
 
     /// <summary>
-    /// Only these four exception types become a status message. Any other exception faults the
-    /// returned task, and the finally block still runs.
+    /// Every failure becomes a status message: these four types with their own text, any other
+    /// with the fallback text. The returned task never faults on the operation's error.
     /// </summary>
     private async Task PerformAsync(Func<Task> operation)
     {
@@ -858,11 +865,7 @@ internal sealed class LauncherForm : Form
         {
             await operation();
         }
-        catch (Exception error) when (
-            error is PlatformException ||
-            error is OperationCanceledException ||
-            error is HttpRequestException ||
-            error is JsonException)
+        catch (Exception error)
         {
             var message = error switch
             {
@@ -1023,8 +1026,14 @@ internal sealed class LauncherForm : Form
             if (_operation is not null)
             {
                 // Only the most recent operation is tracked; its own finally skips Render because
-                // _closing is already set.
-                await _operation;
+                // _closing is already set. Its failure does not stop the game wait and logout.
+                try
+                {
+                    await _operation;
+                }
+                catch
+                {
+                }
             }
 
             if (_gameTask is not null)
@@ -1033,6 +1042,10 @@ internal sealed class LauncherForm : Form
             }
 
             await ClearAccountAsync();
+        }
+        catch
+        {
+            // A failed logout leaves nothing to report once the window is going away.
         }
         finally
         {

@@ -49,7 +49,10 @@ static class Program
     // Point Orion Launcher (and its managed Orion) at this folder.
     static void FixOrion(string here)
     {
-        string path = here.Replace('\\', '/');     // forward slashes, as the launcher writes
+        // Forward slashes, as the launcher writes, escaped for the XML attribute values.
+        string path = System.Security.SecurityElement.Escape(here.Replace('\\', '/'));
+        // The game data sits in the Game subfolder, the same one ClassicUO is given.
+        string game = System.Security.SecurityElement.Escape(Path.Combine(here, "Game").Replace('\\', '/'));
 
         // Launcher profiles: uo_path and orion_path.
         string profiles = Path.Combine(here, "Orion Launcher\\Config\\Profiles.xml");
@@ -57,13 +60,14 @@ static class Program
         if (File.Exists(profiles))
         {
             string x = File.ReadAllText(profiles);
-            x = Regex.Replace(x, "uo_path=\"[^\"]*\"", "uo_path=\"" + path + "\"");
-            x = Regex.Replace(x, "orion_path=\"[^\"]*\"", "orion_path=\"" + path + "\"");
+            // "$" is doubled so the replacement takes the path literally.
+            x = Regex.Replace(x, "uo_path=\"[^\"]*\"", "uo_path=\"" + game.Replace("$", "$$") + "\"");
+            x = Regex.Replace(x, "orion_path=\"[^\"]*\"", "orion_path=\"" + path.Replace("$", "$$") + "\"");
             // Written back as UTF-8 without a byte order mark.
             File.WriteAllText(profiles, x, new System.Text.UTF8Encoding(false));
         }
 
-        // Launcher config: point both client paths at this folder.
+        // Launcher config: point the Orion path at this folder and the game path at Game.
         string config = Path.Combine(here, "Orion Launcher\\Config\\Config.xml");
         if (File.Exists(config))
         {
@@ -77,7 +81,7 @@ static class Program
             // If there is no closing data tag, nothing is appended.
             x = x.Replace("</data>",
                 "    <orionpath path=\"" + path + "\"/>\r\n" +
-                "    <uopath path=\"" + path + "\"/>\r\n" +
+                "    <uopath path=\"" + game + "\"/>\r\n" +
                 "</data>");
             File.WriteAllText(config, x, new System.Text.UTF8Encoding(false));
         }

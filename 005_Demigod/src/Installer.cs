@@ -219,11 +219,12 @@ public static class LauncherCore
     private static void CaptureLaunchLog(Process cuo)
     {
         // FileShare.ReadWrite lets ReadLaunchLog open the file while the client still writes.
-        // AutoFlush makes each line visible at once.
-        var log = new StreamWriter(new FileStream(LaunchLogPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+        // AutoFlush makes each line visible at once. Synchronized, because stdout and stderr
+        // lines arrive on two threads.
+        var log = TextWriter.Synchronized(new StreamWriter(new FileStream(LaunchLogPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
         {
             AutoFlush = true
-        };
+        });
         void Write(string? line)
         {
             if (line == null) return;

@@ -117,8 +117,9 @@ internal class MainForm : Form
 
         DetectClient();
         // Background so the thread never keeps the process alive after the window closes. LoadFeed
-        // must not touch controls directly.
-        new Thread(LoadFeed) { IsBackground = true }.Start();
+        // must not touch controls directly. It starts once the window handle exists, so its
+        // results can be posted back.
+        Load += delegate { new Thread(LoadFeed) { IsBackground = true }.Start(); };
     }
 
     // ---------------------------------------------------------- scaling
@@ -210,7 +211,7 @@ internal class MainForm : Form
         }
 
         // --- server status (no checkbox, just the word) ---
-        Font stat = Med(21f);
+        using Font stat = Med(21f);
         // checking takes precedence over srvUp, whatever value srvUp holds.
         string s = checking ? "CHECKING" : (srvUp ? "ONLINE" : "OFFLINE");
         Color sc = checking ? ParchDim : (srvUp ? GreenOk : RedBad);
@@ -225,8 +226,8 @@ internal class MainForm : Form
             if (dot != null) g.DrawImage(dot, new Rectangle((int)(sx + ss.Width) + 7, Sx(308), Sx(16), Sx(16)));
         }
 
-        Font row = new Font("Palatino Linotype", 10.5f);
-        Font rowb = new Font("Palatino Linotype", 11f, FontStyle.Bold);
+        using Font row = new Font("Palatino Linotype", 10.5f);
+        using Font rowb = new Font("Palatino Linotype", 11f, FontStyle.Bold);
         StatRow(g, row, rowb, "PLAYERS ONLINE", checking ? "-" : srvOnline.ToString(), 356);
         StatRow(g, row, rowb, "ACCOUNTS", checking ? "-" : srvChars.ToString(), 396);
         StatRow(g, row, rowb, "ADDRESS", "zenbetra.net", 436);
@@ -238,7 +239,7 @@ internal class MainForm : Form
         NavButton(g, "donate.png", "DONATE", 773);
 
         // --- footer ---
-        Font foot = new Font("Palatino Linotype", 11.5f);
+        using Font foot = new Font("Palatino Linotype", 11.5f);
         string left = clientKind == "orion" ? "Client: Orion" : (clientKind == "cuo" ? "Client: ClassicUO" : "Client not found");
         Shadow(g, left, foot, ParchDim, Sx(100), Sx(936));
         SizeF fr = g.MeasureString(footerRight, foot);
@@ -256,8 +257,8 @@ internal class MainForm : Form
         }
 
         // large first letter, smaller rest
-        Font big = Med(17f);
-        Font small = Med(13f);
+        using Font big = Med(17f);
+        using Font small = Med(13f);
         float cx = Sx(127);
         float baseY = Sx(y + 10);
         // GenericTypographic measures without the default padding, so letters sit close. The
@@ -338,7 +339,7 @@ internal class MainForm : Form
         }
         catch
         {
-            BeginInvoke((MethodInvoker)delegate { Offline(); });
+            Post(delegate { Offline(); });
             return;
         }
 
@@ -365,12 +366,18 @@ internal class MainForm : Form
             }
 
             // Parsing finishes on the worker thread; only the final values cross to the UI thread.
-            BeginInvoke((MethodInvoker)delegate { Render(up, online, chars, news); });
+            Post(delegate { Render(up, online, chars, news); });
         }
         catch
         {
-            BeginInvoke((MethodInvoker)delegate { Offline(); });
+            Post(delegate { Offline(); });
         }
+    }
+
+    // A window closed while the feed loads can no longer take its result, which is then dropped.
+    void Post(MethodInvoker update)
+    {
+        try { BeginInvoke(update); } catch (InvalidOperationException) { }
     }
 
     /// <summary>
@@ -576,21 +583,23 @@ internal class MainForm : Form
     }
 
     // Orion stores its game path and asset indexes in two xml files;
-    // the launcher points both at this client's folder, so any game
-    // folder works.
+    // the launcher points its Orion path at this client's folder and its
+    // game path at the Game folder there, so any client folder works.
     static void FixOrion(string here)
     {
-        // The xml paths are written with forward slashes.
-        string dir = here.Replace('\\', '/');
+        // The xml paths are written with forward slashes, escaped for the attribute values.
+        string dir = System.Security.SecurityElement.Escape(here.Replace('\\', '/'));
+        string game = System.Security.SecurityElement.Escape(Path.Combine(here, "Game").Replace('\\', '/'));
         UTF8Encoding utf8 = new UTF8Encoding(false);
 
         string profiles = Path.Combine(here, @"Orion Launcher\Config\Profiles.xml");
         if (File.Exists(profiles))
         {
             string pxml = File.ReadAllText(profiles);
-            // Replaces every occurrence, so all profiles get the same path.
-            pxml = Regex.Replace(pxml, "uo_path=\"[^\"]*\"", "uo_path=\"" + dir + "\"");
-            pxml = Regex.Replace(pxml, "orion_path=\"[^\"]*\"", "orion_path=\"" + dir + "\"");
+            // Replaces every occurrence, so all profiles get the same path. "$" is doubled so the
+            // replacement takes the path literally.
+            pxml = Regex.Replace(pxml, "uo_path=\"[^\"]*\"", "uo_path=\"" + game.Replace("$", "$$") + "\"");
+            pxml = Regex.Replace(pxml, "orion_path=\"[^\"]*\"", "orion_path=\"" + dir.Replace("$", "$$") + "\"");
             File.WriteAllText(profiles, pxml, utf8);
         }
 
@@ -608,7 +617,7 @@ internal class MainForm : Form
             // Inserts before every "</data>". If the tag is absent, no path elements are added.
             cxml = cxml.Replace("</data>",
                 "    <orionpath path=\"" + dir + "\"/>\r\n" +
-                "    <uopath path=\"" + dir + "\"/>\r\n</data>");
+                "    <uopath path=\"" + game + "\"/>\r\n</data>");
             // UTF8Encoding(false) writes no byte-order mark.
             File.WriteAllText(cfg, cxml, utf8);
         }

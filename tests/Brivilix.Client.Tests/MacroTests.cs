@@ -1,9 +1,12 @@
+using System.Net;
+using System.Reflection;
 using System.Xml;
 using Brivilix.Macros;
 using ClassicUO.Game;
 using ClassicUO.Game.Managers;
 using ClassicUO.Game.UI.Controls;
 using ClassicUO.Game.UI.Gumps;
+using ClassicUO.Network;
 
 namespace Brivilix.Client.Tests;
 
@@ -38,6 +41,13 @@ sealed class MacroServer
         }
         return Task.FromResult(new MacroResponse { shardId = "brivilix", revision = Revision, initialized = Revision > 0, document = Copy(Document), acknowledgedMutationId = change?.mutationId, idMappings = mappings });
     }
+}
+
+/// <summary>Answers every request with 503, the given body and a 7 second Retry-After.</summary>
+sealed class Refusing(string body) : HttpMessageHandler
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation) =>
+        Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new StringContent(body), Headers = { RetryAfter = new(TimeSpan.FromSeconds(7)) } });
 }
 
 public class MacroTests
@@ -144,6 +154,18 @@ public class MacroTests
         server.Fail = new MacroHttpException(409, "Too many macros");
         await adapter.RetryAsync();
         Assert.Equal("Could not save: Too many macros", adapter.Status);
+    }
+
+    [Fact]
+    public async Task RefusedPlatformRequestsKeepTheirStatusAndRetryDelay()
+    {
+        using MacroPlatformClient client = new(LaunchTests.Start());
+        foreach ((string body, string message) in new[] { ("{\"error\":\"Busy\"}", "Busy"), ("{\"message\":\"Busy\"}", "Macro request failed."), ("[]", "Macro request failed.") })
+        {
+            typeof(MacroPlatformClient).GetField("http", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, new HttpClient(new Refusing(body)));
+            MacroHttpException refused = await Assert.ThrowsAsync<MacroHttpException>(() => client.RequestAsync("api/characters/1/macros", null, default));
+            Assert.Equal((503, message, 7), (refused.Status, refused.Message, refused.RetryAfter));
+        }
     }
 
     [Fact]

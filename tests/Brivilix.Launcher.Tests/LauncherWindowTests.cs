@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using Brivilix.Launcher.Windows;
 
@@ -61,6 +63,31 @@ public class LauncherWindowTests
         Find<TextBox>(form, "register-username").Text = "traveller";
         Find<TextBox>(form, "register-email").Text = "traveller@example";
         Assert.False(register.Enabled);
+    }
+
+    [Fact]
+    public void AnyFailedActionIsShownAndClosingStillFinishes()
+    {
+        var platform = PlatformApiTests.Platform();
+        var api = new PlatformApi("en", platform, new CookieContainer());
+        api.SignInAsync("traveller", "secret", "").Wait();
+        var form = new LauncherForm(new LauncherLocale(AppContext.BaseDirectory), "en", probe: false);
+        form.Show();
+        Func<Task> diskFull = () => throw new IOException("disk full");
+        var action = (Task)typeof(LauncherForm).GetMethod("PerformAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [diskFull])!;
+        Assert.Equal(TaskStatus.RanToCompletion, action.Status);
+        Assert.Equal("The desktop client could not be started.", Find<Label>(form, "launcher-status").Text);
+        // An operation that faulted anyway does not stop closing from signing out.
+        typeof(LauncherForm).GetField("_api", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, api);
+        typeof(LauncherForm).GetField("_operation", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, Task.FromException(new IOException("disk full")));
+        form.Close();
+        for (var i = 0; i < 100 && !form.IsDisposed; i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        Assert.True(form.IsDisposed);
+        Assert.Equal("/api/logout", platform.Requests.Last().RequestUri!.AbsolutePath);
     }
 
     [Fact]

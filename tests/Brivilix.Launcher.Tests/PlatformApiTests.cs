@@ -19,7 +19,7 @@ public class PlatformApiTests
         ["macroSync"] = new JsonObject { ["version"] = 1, ["shardId"] = "brivilix" },
     };
 
-    static FakeHandler Platform(Func<string, HttpResponseMessage?>? answer = null) => new(request =>
+    internal static FakeHandler Platform(Func<string, HttpResponseMessage?>? answer = null) => new(request =>
     {
         var path = request.RequestUri!.PathAndQuery;
         return answer?.Invoke(path) ?? path switch

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Windows.Forms;
 
 namespace Zenbetra.Tests;
 
@@ -45,6 +48,8 @@ public class ZenbetraTests
             var orion = client.StartsWith("Orion");
             // Orion's files are pointed at the folder only when Orion is the client that starts.
             Assert.Equal(orion, !Orion(root, "Profiles.xml").Contains(OldPath));
+            // Orion's game path is the Game folder that ClassicUO is given too.
+            Assert.Equal(orion, Orion(root, "Profiles.xml").Contains($"uo_path=\"{root}/Game\""));
             Assert.Equal(!orion, File.Exists(Path.Combine(root, "ClassicUO", "settings.json")));
             if (!orion) Assert.Contains(Path.Combine(root, "Game").Replace("\\", "\\\\"), File.ReadAllText(Path.Combine(root, "ClassicUO", "settings.json")));
         }
@@ -56,14 +61,34 @@ public class ZenbetraTests
         var root = Folder(Path.Combine("Orion Launcher", "Config", "Profiles.xml"), Path.Combine("Orion Launcher", "Config", "Config.xml"));
         Call<object>("FixOrion", root);
         Call<object>("FixOrion", root);
-        Assert.Equal($"<profiles><profile uo_path=\"{root}\" orion_path=\"{root}\"/><profile uo_path=\"{root}\"/></profiles>", Orion(root, "Profiles.xml"));
+        Assert.Equal($"<profiles><profile uo_path=\"{root}/Game\" orion_path=\"{root}\"/><profile uo_path=\"{root}/Game\"/></profiles>", Orion(root, "Profiles.xml"));
         // Rewriting twice leaves one path element of each kind, and the indexes at 0.
-        Assert.Equal($"<data>\r\n    <x orionindex=\"0\" uofilesindex=\"0\"/>\r\n    <orionpath path=\"{root}\"/>\r\n    <uopath path=\"{root}\"/>\r\n</data>", Orion(root, "Config.xml"));
+        Assert.Equal($"<data>\r\n    <x orionindex=\"0\" uofilesindex=\"0\"/>\r\n    <orionpath path=\"{root}\"/>\r\n    <uopath path=\"{root}/Game\"/>\r\n</data>", Orion(root, "Config.xml"));
         Directory.CreateDirectory(Path.Combine(root, "ClassicUO"));
         Call<object>("FixClassicUO", root);
         var settings = File.ReadAllText(Path.Combine(root, "ClassicUO", "settings.json"));
         Assert.Contains("\"ultimaonlinedirectory\": \"" + Path.Combine(root, "Game") + "\"", settings);
         Assert.Contains("\"ip\": \"zenbetra.net\"", settings);
+    }
+
+    [Fact]
+    public void FeedFailureBeforeTheWindowShowsLeavesItOffline()
+    {
+        var refused = new TcpListener(IPAddress.Loopback, 0);
+        refused.Start();
+        // The feed request goes through this proxy, which refuses it once stopped.
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)refused.LocalEndpoint).Port);
+        refused.Stop();
+        using var form = (Form)Activator.CreateInstance(Launcher, true);
+        Thread.Sleep(500);
+        form.Show();
+        for (var i = 0; i < 100 && (bool)Launcher.GetField("checking", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form); i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(100);
+        }
+        WebRequest.DefaultWebProxy = null;
+        Assert.Equal("zenbetra.net unreachable", Launcher.GetField("footerRight", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
     }
 
     [Fact]

@@ -66,7 +66,12 @@ namespace ClassicUO.Network
                 try
                 {
                     using JsonDocument document = JsonDocument.Parse(body);
-                    message = document.RootElement.GetProperty("error").GetString();
+                    if (document.RootElement.ValueKind == JsonValueKind.Object &&
+                        document.RootElement.TryGetProperty("error", out JsonElement error) &&
+                        error.ValueKind == JsonValueKind.String)
+                    {
+                        message = error.GetString();
+                    }
                 }
                 catch (JsonException)
                 {
