@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Windows.Forms;
 
 /// <summary>
 /// Windows Forms needs the UI thread in a single-threaded apartment.
@@ -8,10 +10,10 @@ internal static class App
     [STAThread]
     static void Main()
     {
-        System.Windows.Forms.Application.EnableVisualStyles();
+        Application.EnableVisualStyles();
         // Must run before any window exists; calling it after a control is created throws.
-        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.Run(new MainForm());
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
     }
 }
 
@@ -21,11 +23,11 @@ internal class Zone
     /// <summary>
     /// Held in art coordinates; MainForm scales it when hit testing.
     /// </summary>
-    public System.Drawing.RectangleF R;
+    public RectangleF Rect;
     public string Url, Action;
     public Zone(float x, float y, float w, float h, string url, string action)
     {
-        R = new System.Drawing.RectangleF(x, y, w, h);
+        Rect = new RectangleF(x, y, w, h);
         Url = url; Action = action;
     }
 }

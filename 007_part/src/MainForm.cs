@@ -200,14 +200,14 @@ internal class MainForm : Form
     {
         base.OnPaint(e);
         Graphics g = e.Graphics;
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+        g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
         // Alpha 28 of 255 gives only a faint wash over the hovered zone.
         if (hotZone != null)
         {
             using (SolidBrush hl = new SolidBrush(Color.FromArgb(28, 255, 235, 170)))
-                g.FillRectangle(hl, R(hotZone.R));
+                g.FillRectangle(hl, R(hotZone.Rect));
         }
 
         // --- server status (no checkbox, just the word) ---
@@ -295,7 +295,7 @@ internal class MainForm : Form
     Zone HitZone(Point p)
     {
         foreach (Zone z in zones)
-            if (R(z.R).Contains(p)) return z;
+            if (R(z.Rect).Contains(p)) return z;
         return null;
     }
 
@@ -361,8 +361,8 @@ internal class MainForm : Form
             object[] arr = (object[])o["news"];
             foreach (object it in arr)
             {
-                Dictionary<string, object> it2 = (Dictionary<string, object>)it;
-                news.Add(new string[] { Convert.ToString(it2["date"]), Convert.ToString(it2["text"]) });
+                Dictionary<string, object> entry = (Dictionary<string, object>)it;
+                news.Add(new string[] { Convert.ToString(entry["date"]), Convert.ToString(entry["text"]) });
             }
 
             // Parsing finishes on the worker thread; only the final values cross to the UI thread.
