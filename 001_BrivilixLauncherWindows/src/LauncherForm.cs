@@ -867,15 +867,7 @@ internal sealed class LauncherForm : Form
         }
         catch (Exception error)
         {
-            var message = error switch
-            {
-                PlatformException platform => platform.Message,
-                OperationCanceledException => "İşlem zaman aşımına uğradı. Yeniden giriş yapabilirsin.",
-                JsonException => "Sunucudan geçerli bir yanıt alınamadı.",
-                HttpRequestException => "Oyun sunucusuna bağlanılamadı. Yeniden giriş yapabilirsin.",
-                _ => "Masaüstü istemcisi başlatılamadı.",
-            };
-            Status(message, failed: true);
+            Status(ErrorMessage(error), failed: true);
         }
         finally
         {

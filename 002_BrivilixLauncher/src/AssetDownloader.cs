@@ -56,7 +56,7 @@ public sealed class AssetDownloader : IDisposable
             // The length cap keeps Length + ChunkSize - 1 from overflowing. A 2,500,000-byte file
             // needs (2,500,000 + 1,048,575) / 1,048,576 = 3 chunk hashes. Paths compare
             // case-insensitively, so names differing only in case count as duplicates.
-            if (!paths.Add(relative) || asset.Length < 0 || asset.Length > 9223372036853727231L || asset.ChunkHashes is null || asset.ChunkHashes.Length != (asset.Required ? (asset.Length + ChunkSize - 1) / ChunkSize : 0) || asset.ChunkHashes.Any(h => !IsHash(h)) || asset.Sha256 is not null && !IsHash(asset.Sha256) || !asset.Required && (!relative.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || asset.Sha256 is null)) throw new InvalidDataException("Invalid asset manifest.");
+            if (!paths.Add(relative) || asset.Length < 0 || asset.Length > long.MaxValue - ChunkSize || asset.ChunkHashes is null || asset.ChunkHashes.Length != (asset.Required ? (asset.Length + ChunkSize - 1) / ChunkSize : 0) || asset.ChunkHashes.Any(h => !IsHash(h)) || asset.Sha256 is not null && !IsHash(asset.Sha256) || !asset.Required && (!relative.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) || asset.Sha256 is null)) throw new InvalidDataException("Invalid asset manifest.");
             AssetUrl(asset.Url);
         }
         foreach (var path in paths)

@@ -320,8 +320,8 @@ internal sealed partial class MainWindow : Window
                     LauncherCore.ResolvedUoPath(_config), out var process, out var spawnError))
             {
                 TryCreateShortcut();
-                // If the reply gives no positive ExpiresIn, 300 is used instead.
-                int expires = reply.ExpiresIn > 0 ? reply.ExpiresIn : 300;
+                // If the reply gives no positive ExpiresIn, Shard.TokenSeconds is used instead.
+                int expires = reply.ExpiresIn > 0 ? reply.ExpiresIn : Shard.TokenSeconds;
                 // A successful TryLaunch is taken to mean process is set.
                 WatchLoginThenExit(process!, reply.Token, expires);
             }
