@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Brivilix.Macros
 {
@@ -98,10 +101,10 @@ namespace Brivilix.Macros
         private readonly string shard;
         private readonly string route;
         private readonly IMacroJson json;
-        private readonly Func<string, MacroMutation, System.Threading.CancellationToken, System.Threading.Tasks.Task<MacroResponse>> request;
+        private readonly Func<string, MacroMutation, CancellationToken, Task<MacroResponse>> request;
         private MacroQueueState state;
-        private readonly System.Threading.SemaphoreSlim network = new System.Threading.SemaphoreSlim(1, 1);
-        private readonly System.Threading.CancellationTokenSource stop = new System.Threading.CancellationTokenSource();
+        private readonly SemaphoreSlim network = new SemaphoreSlim(1, 1);
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
         private bool disposed;
         private bool blocked;
         private bool loading;
@@ -110,7 +113,7 @@ namespace Brivilix.Macros
         private bool hasLegacy;
         private readonly Dictionary<string, string> identities = new Dictionary<string, string>();
         private int identityRevision;
-        private System.Threading.Tasks.Task activeFlush;
+        private Task activeFlush;
         private DateTime changedAt, firstChange;
         private bool remoteInitialized;
 
@@ -145,7 +148,7 @@ namespace Brivilix.Macros
         }
 
         public MacroSyncClient(string directory, string user, string shardId, uint serial,
-            IMacroJson codec, Func<string, MacroMutation, System.Threading.CancellationToken, System.Threading.Tasks.Task<MacroResponse>> transport)
+            IMacroJson codec, Func<string, MacroMutation, CancellationToken, Task<MacroResponse>> transport)
         {
             // The user must be a GUID and the shard only letters, digits, '-' or '_', so each
             // stays a single path segment. The serial must be nonzero and below 0x40000000.
@@ -216,7 +219,7 @@ namespace Brivilix.Macros
             }
             return actions.Take(count).ToList();
         }
-        public async System.Threading.Tasks.Task StartAsync(MacroDocument legacy, bool legacyPresent)
+        public async Task StartAsync(MacroDocument legacy, bool legacyPresent)
         {
             if (loading) return;
             loading = true;
@@ -233,7 +236,7 @@ namespace Brivilix.Macros
             }
         }
 
-        public async System.Threading.Tasks.Task RefreshAsync()
+        public async Task RefreshAsync()
         {
             // Skips rather than waits when a sync or another refresh holds the network slot.
             if (disposed || blocked || !await network.WaitAsync(0)) return;
@@ -297,7 +300,7 @@ namespace Brivilix.Macros
                 var candidate = Apply(Visible(out var mappings), change, mappings);
                 // The 1 MiB limit on the UTF-8 JSON is checked before state changes, so an
                 // oversized edit leaves the queue untouched.
-                if (System.Text.Encoding.UTF8.GetByteCount(json.Serialize(candidate)) > 1048576)
+                if (Encoding.UTF8.GetByteCount(json.Serialize(candidate)) > 1048576)
                     throw new InvalidDataException("Macro storage limit exceeded.");
                 // Restored if Save fails, so memory never runs ahead of the file on disk.
                 var snapshot = Copy(state);
@@ -335,18 +338,18 @@ namespace Brivilix.Macros
                 lock (gate) if (state.inflight != null || state.pending.Count > 0) _ = FlushAsync();
             }
         }
-        private async System.Threading.Tasks.Task RecoverAsync()
+        private async Task RecoverAsync()
         {
             await RefreshAsync().ConfigureAwait(false);
             await FlushAsync().ConfigureAwait(false);
         }
-        public async System.Threading.Tasks.Task RetryAsync()
+        public async Task RetryAsync()
         {
             blocked = false;
             retryAt = DateTime.MinValue;
             await RecoverAsync().ConfigureAwait(false);
         }
-        public System.Threading.Tasks.Task FlushAsync()
+        public Task FlushAsync()
         {
             lock (gate)
             {
@@ -355,7 +358,7 @@ namespace Brivilix.Macros
                 return activeFlush = DrainAsync();
             }
         }
-        private async System.Threading.Tasks.Task DrainAsync()
+        private async Task DrainAsync()
         {
             if (disposed || blocked) return;
             await network.WaitAsync().ConfigureAwait(false);
@@ -484,7 +487,7 @@ namespace Brivilix.Macros
             // leaves either the old file or the new one.
             using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                var data = System.Text.Encoding.UTF8.GetBytes(json.Serialize(state));
+                var data = Encoding.UTF8.GetBytes(json.Serialize(state));
                 stream.Write(data, 0, data.Length);
                 stream.Flush(true);
             }

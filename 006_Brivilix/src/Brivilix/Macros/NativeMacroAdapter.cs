@@ -26,7 +26,7 @@ internal sealed class NativeMacroAdapter : IDisposable
     public static NativeMacroAdapter? Current;
     private readonly MacroManager manager;
     private readonly IMacroJson json;
-    private readonly object? world;
+    private readonly World world;
     private readonly MacroSyncClient service;
     private readonly bool touch;
     private readonly string backup;
@@ -42,7 +42,7 @@ internal sealed class NativeMacroAdapter : IDisposable
     public string Status => Error == null ? service.Status : "Could not save: " + Error;
     internal static string Text(string source) => ClassicUO.Utility.Localization.ClientLocale.Text(source);
 
-    public NativeMacroAdapter(object context, MacroManager macros, string directory, string user, string shard, uint serial, IMacroJson codec, Func<string, MacroMutation, CancellationToken, Task<MacroResponse>> request, bool touchButtons, string legacyPath, bool legacyPresent)
+    public NativeMacroAdapter(World context, MacroManager macros, string directory, string user, string shard, uint serial, IMacroJson codec, Func<string, MacroMutation, CancellationToken, Task<MacroResponse>> request, bool touchButtons, string legacyPath, bool legacyPresent)
     {
         world = context;
         manager = macros;
@@ -437,7 +437,7 @@ internal sealed class NativeMacroAdapter : IDisposable
             {
                 Macro? macro = manager.GetAllMacros().FirstOrDefault(m => identities[m] == pin.id);
                 if (macro != null)
-                    UIManager.Add(new MacroButtonGump((World)world!, macro, pin.X, pin.Y));
+                    UIManager.Add(new MacroButtonGump(world, macro, pin.X, pin.Y));
             }
 
         if (touch)
@@ -463,7 +463,7 @@ internal sealed class NativeMacroAdapter : IDisposable
                     // Keeps an 88x44 button fully inside the window.
                     x = Math.Max(0, Math.Min(x, width - 88));
                     y = Math.Max(0, Math.Min(y, height - 44));
-                    UIManager.Add(new MacroButtonGump((World)world!, macro, x, y));
+                    UIManager.Add(new MacroButtonGump(world, macro, x, y));
                 }
             }
 
@@ -565,12 +565,12 @@ internal sealed class NativeMacroAdapter : IDisposable
         string text = selected != null && !Supported(selected)
             ? "This client cannot run all actions in this macro. The original is preserved."
             : Status;
-        UIManager.Add(new MessageBoxGump((World)world!, 350, 160, Text(text), null));
+        UIManager.Add(new MessageBoxGump(world, 350, 160, Text(text), null));
     }
 
     public void OpenSettings(Macro macro)
     {
-        UIManager.Add(new CloudMacroGump((World)world!, this, macro));
+        UIManager.Add(new CloudMacroGump(world, this, macro));
     }
 
     public void ChangeRepeat(Macro macro)

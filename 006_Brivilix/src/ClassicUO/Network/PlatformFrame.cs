@@ -61,7 +61,7 @@ internal static class PlatformFrame
         }
 
         uint[] values = new uint[count];
-        uint[] material = new uint[4];
+        uint[] keyWords = new uint[4];
 
         for (int i = 0; i < count; i++)
         {
@@ -70,12 +70,12 @@ internal static class PlatformFrame
 
         for (int i = 0; i < 4; i++)
         {
-            material[i] = BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(i * 4));
+            keyWords[i] = BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(i * 4));
         }
 
-        // Encryption needs first to start as the final word. Decryption needs last to start as
-        // word 0.
-        uint sum = 0, last = values[0], first = values[count - 1];
+        // Encryption needs previous to start as the final word. Decryption needs next to start
+        // as word 0.
+        uint sum = 0, next = values[0], previous = values[count - 1];
         // For example, 2 words give 6 + 26 = 32 rounds, and 513 words give 6 rounds.
         int rounds = 6 + 52 / count;
 
@@ -88,10 +88,10 @@ internal static class PlatformFrame
 
                 for (int i = 0; i < count; i++)
                 {
-                    last = values[i == count - 1 ? 0 : i + 1];
+                    next = values[i == count - 1 ? 0 : i + 1];
 
-                    uint mix = ((first >> 5) ^ (last << 2)) + ((last >> 3) ^ (first << 4)) ^ ((sum ^ last) + (material[(i & 3) ^ (int)index] ^ first));
-                    first = values[i] += mix;
+                    uint mix = ((previous >> 5) ^ (next << 2)) + ((next >> 3) ^ (previous << 4)) ^ ((sum ^ next) + (keyWords[(i & 3) ^ (int)index] ^ previous));
+                    previous = values[i] += mix;
                 }
             }
         }
@@ -99,7 +99,7 @@ internal static class PlatformFrame
         {
             // Starts from the final encryption sum, rounds × delta wrapped to 32 bits, and steps
             // back to zero.
-            sum = (uint)(rounds * unchecked((int)delta));
+            sum = (uint)rounds * delta;
 
             while (sum != 0)
             {
@@ -107,9 +107,9 @@ internal static class PlatformFrame
 
                 for (int i = count - 1; i >= 0; i--)
                 {
-                    first = values[i == 0 ? count - 1 : i - 1];
-                    uint mix = ((first >> 5) ^ (last << 2)) + ((last >> 3) ^ (first << 4)) ^ ((sum ^ last) + (material[(i & 3) ^ (int)index] ^ first));
-                    last = values[i] -= mix;
+                    previous = values[i == 0 ? count - 1 : i - 1];
+                    uint mix = ((previous >> 5) ^ (next << 2)) + ((next >> 3) ^ (previous << 4)) ^ ((sum ^ next) + (keyWords[(i & 3) ^ (int)index] ^ previous));
+                    next = values[i] -= mix;
                 }
 
                 sum -= delta;
