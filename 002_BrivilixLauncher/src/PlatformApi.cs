@@ -115,7 +115,7 @@ public sealed class PlatformApi : IDisposable
         // A session only counts if a CSRF token was already received and the user id parses as a
         // GUID.
         if (_csrf.Length == 0 || !root.TryGetProperty("user", out var user) || !Guid.TryParse(user.GetProperty("id").GetString(), out var id))
-            throw new PlatformException("Web oturumu doğrulanamadı.", System.Net.HttpStatusCode.Unauthorized);
+            throw new PlatformException("Web oturumu doğrulanamadı.", HttpStatusCode.Unauthorized);
         Account = new PlatformAccount(id,
             RequiredString(user, "username"), RequiredString(user, "email"), RequiredString(user, "gameAccount"),
             user.GetProperty("mfaEnabled").GetBoolean());

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -328,13 +329,13 @@ public static class LauncherCore
         // Uses the given port, then Shard.Port, then 4593.
         int parsedPort = int.TryParse(port, out var p) ? p : (int.TryParse(Shard.Port, out var dp) ? dp : 4593);
 
-        var files = new System.Collections.Generic.List<string>
+        var files = new List<string>
         {
             Path.Combine(ClassicUoDir, "settings.json"),
             Path.Combine(ClassicUoDir, "demigod-login.json"),
         };
 
-        var profileRoots = new System.Collections.Generic.List<string>
+        var profileRoots = new List<string>
         {
             Path.Combine(ClassicUoDir, "Data", "Profiles"),
         };

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text.Json;
 
 namespace Demigod;
 
@@ -16,7 +18,7 @@ public static class Shard
     private const string DefaultPort = "4593";
     private const string DefaultApiBase = "https://freeshard.example/api/";
 
-    private static System.Text.Json.JsonElement? _config;
+    private static JsonElement? _config;
     private static bool _configLoaded;
     /// <summary>
     /// The config file is read only on the first call, and the flag is set before parsing. A
@@ -30,20 +32,20 @@ public static class Shard
             _configLoaded = true;
             try
             {
-                var configPath = System.IO.Path.Combine(AppContext.BaseDirectory, "launcher-config.json");
-                if (System.IO.File.Exists(configPath))
-                    using (var document = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(configPath)))
+                var configPath = Path.Combine(AppContext.BaseDirectory, "launcher-config.json");
+                if (File.Exists(configPath))
+                    using (var document = JsonDocument.Parse(File.ReadAllText(configPath)))
                         _config = document.RootElement.Clone();
             }
             catch { _config = null; }
         }
-        if (_config is { ValueKind: System.Text.Json.JsonValueKind.Object } config
+        if (_config is { ValueKind: JsonValueKind.Object } config
             && config.TryGetProperty(name, out var value))
         {
             // Numbers are taken as raw text, so "port": 4593 and "port": "4593" both work.
             // Booleans, objects, arrays and blank strings fall back.
-            string? text = value.ValueKind == System.Text.Json.JsonValueKind.Number ? value.GetRawText()
-                         : value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString()
+            string? text = value.ValueKind == JsonValueKind.Number ? value.GetRawText()
+                         : value.ValueKind == JsonValueKind.String ? value.GetString()
                          : null;
             if (!string.IsNullOrWhiteSpace(text)) return text;
         }
